@@ -1,0 +1,19 @@
+using LabFusion.Network;
+using LabFusion.Network.Sellarel;
+using MelonLoader;
+
+namespace LanvaVo
+{
+    public sealed class SellarelLayerMod : MelonMod
+    {
+        /// <summary>
+        /// Registered at late initialization, once Fusion's layer registry exists.
+        /// </summary>
+        public override void OnLateInitializeMelon()
+        {
+            NetworkLayer.RegisterLayer<SellarelNetworkLayer>();
+
+            LoggerInstance.Msg("Sellarel registered as a selectable Fusion network layer.");
+        }
+    }
+}

@@ -2,6 +2,9 @@ using LabFusion.Network;
 using LabFusion.Network.Sellarel;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(LanvaVo.SellarelLayerMod), "Sellarel Layer", "1.14.3", "LanvaVo")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace LanvaVo
 {
     public sealed class SellarelLayerMod : MelonMod

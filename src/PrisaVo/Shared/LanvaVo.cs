@@ -7,17 +7,11 @@ using System.Text;
 using System.Threading;
 using PrisaVo.Shared.Crypto;
 using LabFusion.Data;
-using LabFusion.Marrow;
-using LabFusion.Marrow.Patching;
 using LabFusion.Network;
 using LabFusion.Player;
-using LabFusion.Representation;
-using LabFusion.RichPresence;
 using LabFusion.Senders;
-using LabFusion.Trust;
 using LabFusion.Utilities;
 using MelonLoader;
-using UnityEngine;
 
 namespace PrisaVo.Shared
 {

@@ -162,7 +162,7 @@ namespace PrisaVo.Shared
 
                     // Handshake replies are capped at 512 bytes and carry no encryption yet.
                     byte[] reply = (await FrameIO.ReadFrameAsync(stream, 512, ct).ConfigureAwait(false)).Item2;
-                    if (reply[0] == (byte)RelayMessage.HandshakeReject)
+                    if (reply[0] == (byte)HandshakeFrame.ServerReject)
                     {
                         Handshake.ParseReject(reply, out _, out DisconnectReason reason, out string reasonText);
                         stream.Dispose();
@@ -233,7 +233,7 @@ namespace PrisaVo.Shared
                 catch (ProtocolException e) { return Fail(DisconnectReason.HandshakeFailed, "Handshake failed: " + e.Message, false); }
                 catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
                 {
-                    return Fail(ct.IsCancellationRequested ? DisconnectReason.ServerWontStart : DisconnectReason.None,
+                    return Fail(ct.IsCancellationRequested ? DisconnectReason.Timeout : DisconnectReason.None,
                         ct.IsCancellationRequested ? $"Timed out connecting to {host}:{o.TcpPort}" : $"Connection to {host}:{o.TcpPort} closed during login ({Inner(e).Message})", true);
                 }
                 finally { if (!keep) try { socket.Dispose(); } catch (Exception) { } }
@@ -400,7 +400,7 @@ namespace PrisaVo.Shared
                 Interlocked.Add(ref BytesReceived, n);
                 byte[] m = plain.AsSpan(0, len).ToArray();
                 // Probe replies (probe type with the high bit set) only serve to bind the path.
-                if (m[0] == ((byte)RelayMessage.UdpProbe | 0x80)) continue;
+                if (m[0] == ((byte)RelayMessage.UdpBind | 0x80)) continue;
                 if (m[0] == (byte)RelayMessage.Pong) HandlePong(m);
                 else { try { Dispatch(m, false); } catch (ProtocolException) { } }
             }
@@ -428,7 +428,7 @@ namespace PrisaVo.Shared
                     // Payloads larger than 1 MiB cause a ProtocolException, which on TCP ends the
                     // connection.
                     byte[] payload = r.ReadBlob(1048576).ToArray();
-                    _events.Enqueue(new RelayEvent { Kind = type == RelayMessage.FromHost ? RelayEventKind.DataFromHost : RelayEventKind.DataFromMember,
+                    _events.Enqueue(new RelayEvent { Kind = type == RelayMessage.FromHost ? RelayEventKind.FromHost : RelayEventKind.FromMember,
                         Sender = from, Data = payload, Reliable = reliable });
                     break;
                 case RelayMessage.ServerStarted:
@@ -510,7 +510,7 @@ namespace PrisaVo.Shared
                 if (now - _lastBind >= interval)
                 {
                     _lastBind = now;
-                    SendUdp(new[] { (byte)RelayMessage.UdpProbe });
+                    SendUdp(new[] { (byte)RelayMessage.UdpBind });
                 }
             }
             else if (now - _lastUdpPing >= UdpPingInterval)
@@ -604,7 +604,7 @@ namespace PrisaVo.Shared
         public void DisconnectUser(ulong platformId)
         {
             var w = new NetWriter(16);
-            w.WriteByte((byte)RelayMessage.KickClient);
+            w.WriteByte((byte)RelayMessage.DisconnectUser);
             w.WriteUInt64(platformId);
             SendTcp(w.Span);
         }
@@ -624,7 +624,7 @@ namespace PrisaVo.Shared
             // overflow.
             uint requestId = (uint)Interlocked.Increment(ref _requestSeq);
             var w = new NetWriter(256);
-            w.WriteByte((byte)RelayMessage.LookupLobbies);
+            w.WriteByte((byte)RelayMessage.RequestLobbies);
             w.WriteUInt32(requestId);
             q.Write(w);
             SendTcp(w.Span);

@@ -6,17 +6,11 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using PrisaVo.Shared.Crypto;
 using LabFusion.Data;
-using LabFusion.Marrow;
-using LabFusion.Marrow.Patching;
 using LabFusion.Network;
 using LabFusion.Player;
-using LabFusion.Representation;
-using LabFusion.RichPresence;
 using LabFusion.Senders;
-using LabFusion.Trust;
 using LabFusion.Utilities;
 using MelonLoader;
-using UnityEngine;
 
 namespace PrisaVo.Shared
 {

@@ -150,8 +150,9 @@ namespace LabFusion.Network
         public static void PushLobbyUpdate()
         {
             var layer = NetworkLayerManager.Layer;
-            if (layer == null || !layer.IsHost) return;
-            LobbyInfo = new Data.LobbyInfo
+            if (layer == null) return;
+            // Only a host has a lobby to offer; anyone else writes its lobby as closed.
+            LobbyInfo = !layer.IsHost ? null : new Data.LobbyInfo
             {
                 LobbyID = PlayerIDManager.LocalPlatformID,
                 LobbyCode = layer.GetServerCode(),

@@ -186,6 +186,7 @@ namespace LabFusion.Network
         public static void OnDisconnect(string reason = "")
         {
             PlayerIDManager.Clear();
+            LobbyInfoManager.PushLobbyUpdate();
             MultiplayerHooking.InvokeDisconnected();
             Notifier.Send(new Notification { Title = "Disconnected", Message = reason, Type = NotificationType.INFORMATION });
         }

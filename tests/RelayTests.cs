@@ -57,7 +57,7 @@ namespace LanvaVo.Tests
         }
 
         [Fact]
-        public void AHelloOfAnotherVersionIsRejected()
+        public async System.Threading.Tasks.Task AHelloOfAnotherVersionIsRejected()
         {
             using var f = new RelayFixture();
             using var tcp = new TcpClient();
@@ -66,7 +66,7 @@ namespace LanvaVo.Tests
             hello[5] = 99;
             tcp.GetStream().Write(FrameIO.PlainFrame(hello));
 
-            byte[] reply = FrameIO.ReadFrameAsync(tcp.GetStream(), 512, default).Result.Item2;
+            byte[] reply = (await FrameIO.ReadFrameAsync(tcp.GetStream(), 512, default)).Item2;
             Assert.Equal((byte)HandshakeFrame.ServerReject, reply[0]);
             PrisaVo.Shared.Crypto.Handshake.ParseReject(reply, out _, out DisconnectReason reason, out _);
             Assert.Equal(DisconnectReason.ProtocolMismatch, reason);

@@ -131,7 +131,9 @@ namespace LabFusion.UI.Popups
     public static class Notifier
     {
         public static void Send(Notification notification) =>
-            Game.Log($"[{notification.Type}] {notification.Title}: {notification.Message}");
+            Game.Log(string.IsNullOrEmpty(notification.Message)
+                ? $"[{notification.Type}] {notification.Title}"
+                : $"[{notification.Type}] {notification.Title}: {notification.Message}");
     }
 }
 

@@ -133,7 +133,7 @@ namespace PrisaVo.Shared.Crypto
         {
             if (record.Length < ChaChaPoly.TagSize) return null;
             var plaintext = new byte[record.Length - ChaChaPoly.TagSize];
-            if (ChaChaPoly.Open(_key, ChaChaPoly.Nonce(_counter), prefix, record, 0, record.Length, plaintext) < 0) return null;
+            if (ChaChaPoly.Open(_key, ChaChaPoly.Nonce(_counter), prefix, record, plaintext) < 0) return null;
             _counter++;
             return plaintext;
         }
@@ -176,8 +176,7 @@ namespace PrisaVo.Shared.Crypto
             packetNumber = BinaryPrimitives.ReadUInt64LittleEndian(wire.Slice(4));
             if (!_replay.CanAccept(packetNumber)) return -1;
             byte[] header = wire.Slice(0, ProtocolLimits.UdpHeaderSize).ToArray();
-            byte[] body = wire.Slice(ProtocolLimits.UdpHeaderSize).ToArray();
-            int n = ChaChaPoly.Open(_receiveKey, ChaChaPoly.Nonce(packetNumber), header, body, 0, body.Length, output);
+            int n = ChaChaPoly.Open(_receiveKey, ChaChaPoly.Nonce(packetNumber), header, wire.Slice(ProtocolLimits.UdpHeaderSize), output);
             if (n < 0) return -1;
             _replay.Mark(packetNumber);
             return n;

@@ -88,20 +88,20 @@ namespace PrisaVo.Shared.Crypto
         {
             var aead = new Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305();
             aead.Init(true, new AeadParameters(new KeyParameter(key), TagSize * 8, nonce, associated));
-            int n = aead.ProcessBytes(plaintext.ToArray(), 0, plaintext.Length, output, offset);
-            return n + aead.DoFinal(output, offset + n);
+            int n = aead.ProcessBytes(plaintext, output.AsSpan(offset));
+            return n + aead.DoFinal(output.AsSpan(offset + n));
         }
 
         /// <summary>Returns the plaintext length written to output, or -1 when the tag doesn't verify.</summary>
-        public static int Open(byte[] key, byte[] nonce, byte[] associated, byte[] sealedData, int offset, int length, byte[] output)
+        public static int Open(byte[] key, byte[] nonce, byte[] associated, ReadOnlySpan<byte> sealedData, byte[] output)
         {
-            if (length < TagSize || output.Length < length - TagSize) return -1;
+            if (sealedData.Length < TagSize || output.Length < sealedData.Length - TagSize) return -1;
             var aead = new Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305();
             aead.Init(false, new AeadParameters(new KeyParameter(key), TagSize * 8, nonce, associated));
             try
             {
-                int n = aead.ProcessBytes(sealedData, offset, length, output, 0);
-                return n + aead.DoFinal(output, n);
+                int n = aead.ProcessBytes(sealedData, output);
+                return n + aead.DoFinal(output.AsSpan(n));
             }
             catch (InvalidCipherTextException) { return -1; }
         }

@@ -305,10 +305,11 @@ namespace LabFusion.Network.Sellarel
             }
 
             // messages queued locally (from this client's own sends) are delivered
-            // through the same handling path as network ones
+            // through the same handling path as network ones; a Disconnect while handling one
+            // clears the queue, which ends the loop
             var localCount = _localMessages.Count;
 
-            for (var i = 0; i < localCount; i++)
+            for (var i = 0; i < localCount && _localMessages.Count > 0; i++)
             {
                 var local = _localMessages.Dequeue();
 

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using FusionHost;
 using LabFusion.Player;
-using LabFusion.Senders;
 using LabFusion.UI.Popups;
 using LabFusion.Utilities;
 using LabFusion.Voice;

@@ -1,17 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using PrisaVo.Shared.Crypto;
-using LabFusion.Data;
-using LabFusion.Network;
-using LabFusion.Player;
-using LabFusion.Senders;
-using LabFusion.Utilities;
-using MelonLoader;
 
 namespace PrisaVo.Shared
 {

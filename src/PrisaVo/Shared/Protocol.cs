@@ -1,5 +1,3 @@
-using System;
-
 namespace PrisaVo.Shared
 {
     public static class Protocol

@@ -1,16 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using PrisaVo.Shared.Crypto;
-using LabFusion.Data;
-using LabFusion.Network;
-using LabFusion.Player;
-using LabFusion.Senders;
-using LabFusion.Utilities;
-using MelonLoader;
 
 namespace PrisaVo.Shared
 {

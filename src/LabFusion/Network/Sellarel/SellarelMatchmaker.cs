@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PrisaVo.Shared;
-using LabFusion.Network;
 
 namespace LabFusion.Network.Sellarel
 {

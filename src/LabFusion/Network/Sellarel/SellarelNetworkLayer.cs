@@ -1,10 +1,8 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using PrisaVo.Shared;
-using LabFusion.Network;
 using LabFusion.Player;
 using LabFusion.Senders;
 using LabFusion.Utilities;
@@ -262,7 +260,7 @@ namespace LabFusion.Network.Sellarel
             _connecting = true;
 
             // back off with cap at 30s: 2s, 4s, 6s ... 30s
-            var delay = System.Math.Min(30f, 2f * _reconnectAttempt);
+            var delay = Math.Min(30f, 2f * _reconnectAttempt);
 
             var waited = 0f;
 

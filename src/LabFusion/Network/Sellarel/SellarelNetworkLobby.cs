@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PrisaVo.Shared;
-using LabFusion.Network;
 
 namespace LabFusion.Network.Sellarel
 {
@@ -68,7 +66,7 @@ namespace LabFusion.Network.Sellarel
             return _metadata.TryGetValue(key, out value) && !string.IsNullOrWhiteSpace(value);
         }
 
-        public override System.Action CreateJoinDelegate(System.UInt64 lobbyId)
+        public override Action CreateJoinDelegate(ulong lobbyId)
         {
             // Uses whichever layer is active at call time; null when it isn't this layer, so no
             // join is offered.

@@ -146,12 +146,12 @@ namespace Relay
             l.ReadUInt16();
             l.ReadUInt16();
             l.ReadShortString(32);
-            c.Name = NameRules.Sanitize(l.ReadShortString(96));
+            c.Name = NameRules.Sanitize(l.ReadShortString(ProtocolLimits.MaxUsernameBytes));
             c.Id = Identity.PlatformIdFromSecret(l.ReadBytes(ProtocolLimits.SecretSize));
 
             var ok = Message(RelayMessage.LoginOk);
             ok.WriteUInt64(c.Id);
-            ok.WriteShortString(c.Name, 96);
+            ok.WriteShortString(c.Name, ProtocolLimits.MaxUsernameBytes);
             lock (_lock)
             {
                 c.ConnectionId = ++_nextConnectionId;
@@ -221,7 +221,7 @@ namespace Relay
                     {
                         list.WriteUInt64(lobby.Id);
                         list.WriteUInt16((ushort)lobby.Metadata.Count);
-                        foreach (var pair in lobby.Metadata) { list.WriteString(pair.Key, 128); list.WriteString(pair.Value, 61440); }
+                        foreach (var pair in lobby.Metadata) { list.WriteString(pair.Key, ProtocolLimits.MaxMetadataKeyBytes); list.WriteString(pair.Value, ProtocolLimits.MaxMetadataValueBytes); }
                     }
                     c.SendTcp(list.Span);
                     break;

@@ -118,7 +118,7 @@ namespace PrisaVo.Shared
             var h = new Sha256();
             // The fixed label is hashed before the secret, so this id differs from any other hash
             // of the same secret.
-            h.Update(Encoding.ASCII.GetBytes("FWN player id v1"));
+            h.Update(Encoding.ASCII.GetBytes(Protocol.IdentityLabel));
             h.Update(secret);
             var d = new byte[32];
             h.Final(d);

@@ -27,7 +27,7 @@ namespace PrisaVo.Shared
         private readonly UdpCipher _udpCipher;
         private readonly IPEndPoint[] _udpCandidates;
         private readonly object _udpLock = new object();
-        private readonly byte[] _udpSendBuffer = new byte[1200];
+        private readonly byte[] _udpSendBuffer = new byte[ProtocolLimits.MaxUdpDatagram];
         private readonly uint _connectionId;
         private readonly Thread _writer;
         private readonly ManualResetEventSlim _readEnded = new ManualResetEventSlim(false);
@@ -80,7 +80,7 @@ namespace PrisaVo.Shared
 
         public static async Task<RelayConnectResult> ConnectAsync(RelayClientOptions o, CancellationToken cancel)
         {
-            if (o.Secret == null || o.Secret.Length != 32)
+            if (o.Secret == null || o.Secret.Length != ProtocolLimits.SecretSize)
                 throw new ArgumentException("identity secret must be 32 bytes");
             string host = (o.Hostname ?? "").Trim();
             int budget = Math.Max(3, o.ConnectionTimeoutSeconds) * 1000;
@@ -161,7 +161,7 @@ namespace PrisaVo.Shared
                     await stream.WriteAsync(framed, 0, framed.Length, ct).ConfigureAwait(false);
 
                     // Handshake replies are capped at 512 bytes and carry no encryption yet.
-                    byte[] reply = (await FrameIO.ReadFrameAsync(stream, 512, ct).ConfigureAwait(false)).Item2;
+                    byte[] reply = (await FrameIO.ReadFrameAsync(stream, ProtocolLimits.MaxPreHandshakeFrame, ct).ConfigureAwait(false)).Item2;
                     if (reply[0] == (byte)HandshakeFrame.ServerReject)
                     {
                         Handshake.ParseReject(reply, out _, out DisconnectReason reason, out string reasonText);
@@ -202,7 +202,7 @@ namespace PrisaVo.Shared
                     login.WriteUInt16((ushort)o.FusionVersionMajor);
                     login.WriteUInt16((ushort)o.FusionVersionMinor);
                     login.WriteShortString(o.ClientVersion, 32);
-                    login.WriteShortString(o.Username, 96);
+                    login.WriteShortString(o.Username, ProtocolLimits.MaxUsernameBytes);
                     // The 32-byte identity secret is sent only inside the sealed login frame,
                     // after the server's identity has been checked.
                     login.WriteBytes(o.Secret);
@@ -242,7 +242,7 @@ namespace PrisaVo.Shared
 
         private static async Task<byte[]> ReadRecordAsync(NetworkStream stream, TcpCipher recv, CancellationToken ct)
         {
-            (byte[] pt, byte[] record) = await FrameIO.ReadFrameAsync(stream, 1048832, ct).ConfigureAwait(false);
+            (byte[] pt, byte[] record) = await FrameIO.ReadFrameAsync(stream, ProtocolLimits.MaxTcpFrame, ct).ConfigureAwait(false);
             // Open returns null or an empty array when authentication fails; both are treated as a
             // protocol error.
             byte[] open = recv.Open(pt, record);
@@ -264,7 +264,7 @@ namespace PrisaVo.Shared
                 return false;
             }
             if (t != RelayMessage.LoginOk) throw new ProtocolException($"unexpected {t} during login");
-            id = r.ReadUInt64(); name = r.ReadShortString(96); cid = r.ReadUInt32();
+            id = r.ReadUInt64(); name = r.ReadShortString(ProtocolLimits.MaxUsernameBytes); cid = r.ReadUInt32();
             serverName = r.ReadShortString(128); motd = r.ReadString(1024);
             // At most 8 LAN addresses of 4 bytes each are accepted.
             int n = r.ReadCount(8, 4);
@@ -307,7 +307,7 @@ namespace PrisaVo.Shared
                     // Little-endian 32-bit length; the 1048832 cap matches the one used during
                     // login, and zero or negative lengths are rejected.
                     int bodyLen = prefix[0] | (prefix[1] << 8) | (prefix[2] << 16) | (prefix[3] << 24);
-                    if (bodyLen <= 0 || bodyLen > 1048832) throw new ProtocolException("bad frame length");
+                    if (bodyLen <= 0 || bodyLen > ProtocolLimits.MaxTcpFrame) throw new ProtocolException("bad frame length");
                     byte[] record = new byte[bodyLen];
                     ReadExactly(record);
                     Interlocked.Add(ref BytesReceived, bodyLen + 4);
@@ -374,7 +374,7 @@ namespace PrisaVo.Shared
             byte[] buf = new byte[2048];
             // 1171 is the largest plaintext this loop accepts; Open must fit its output into this
             // buffer.
-            byte[] plain = new byte[1171];
+            byte[] plain = new byte[ProtocolLimits.MaxUdpPlaintext];
             EndPoint any = new IPEndPoint(_udp.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
             while (!_closed)
             {
@@ -400,7 +400,7 @@ namespace PrisaVo.Shared
                 Interlocked.Add(ref BytesReceived, n);
                 byte[] m = plain.AsSpan(0, len).ToArray();
                 // Probe replies (probe type with the high bit set) only serve to bind the path.
-                if (m[0] == ((byte)RelayMessage.UdpBind | 0x80)) continue;
+                if (m[0] == (byte)RelayMessage.UdpBindAck) continue;
                 if (m[0] == (byte)RelayMessage.Pong) HandlePong(m);
                 else { try { Dispatch(m, false); } catch (ProtocolException) { } }
             }
@@ -427,7 +427,7 @@ namespace PrisaVo.Shared
                     ulong from = r.ReadUInt64();
                     // Payloads larger than 1 MiB cause a ProtocolException, which on TCP ends the
                     // connection.
-                    byte[] payload = r.ReadBlob(1048576).ToArray();
+                    byte[] payload = r.ReadBlob(ProtocolLimits.MaxMessage).ToArray();
                     _events.Enqueue(new RelayEvent { Kind = type == RelayMessage.FromHost ? RelayEventKind.FromHost : RelayEventKind.FromMember,
                         Sender = from, Data = payload, Reliable = reliable });
                     break;
@@ -440,8 +440,8 @@ namespace PrisaVo.Shared
                     for (int i = 0; i < count; i++)
                     {
                         var entry = new LobbyEntry { LobbyId = r.ReadUInt64() };
-                        int keys = r.ReadCount16(64, 4);
-                        for (int k = 0; k < keys; k++) entry.Metadata[r.ReadString(128)] = r.ReadString(61440);
+                        int keys = r.ReadCount16(ProtocolLimits.MaxMetadataKeys, 4);
+                        for (int k = 0; k < keys; k++) entry.Metadata[r.ReadString(ProtocolLimits.MaxMetadataKeyBytes)] = r.ReadString(ProtocolLimits.MaxMetadataValueBytes);
                         list.Lobbies.Add(entry);
                     }
                     _events.Enqueue(list);
@@ -572,14 +572,14 @@ namespace PrisaVo.Shared
 
         private void SendData(RelayMessage type, ulong? target, ReadOnlySpan<byte> data, bool reliable)
         {
-            if (data.Length > 1048576) throw new ArgumentException("message too large");
+            if (data.Length > ProtocolLimits.MaxMessage) throw new ArgumentException("message too large");
             var w = new NetWriter(data.Length + 16);
             w.WriteByte((byte)type);
             if (target.HasValue) w.WriteUInt64(target.Value);
             w.WriteBlob(data);
             // 1158 keeps the framed message within the UDP plaintext limit; reliable, large or
             // pre-bind traffic goes over TCP.
-            if (!reliable && UdpBound && data.Length <= 1158) // small unreliable traffic rides UDP
+            if (!reliable && UdpBound && data.Length <= ProtocolLimits.MaxUnreliablePayload) // small unreliable traffic rides UDP
                 SendUdp(w.Span);
             else
                 SendTcp(w.Span);
@@ -613,8 +613,8 @@ namespace PrisaVo.Shared
         {
             var w = new NetWriter(64 + (value?.Length ?? 0) * 2);
             w.WriteByte((byte)RelayMessage.SetLobbyMetadata);
-            w.WriteString(key ?? "", 128);
-            w.WriteString(value ?? "", 61440);
+            w.WriteString(key ?? "", ProtocolLimits.MaxMetadataKeyBytes);
+            w.WriteString(value ?? "", ProtocolLimits.MaxMetadataValueBytes);
             SendTcp(w.Span);
         }
 

@@ -9,8 +9,8 @@ namespace PrisaVo.Shared
     public sealed class RelayClientOptions
     {
         public string Hostname = "sync.relayhost.example";
-        public int TcpPort = 17777;
-        public int UdpPort = 17778;
+        public int TcpPort = Protocol.DefaultTcpPort;
+        public int UdpPort = Protocol.DefaultUdpPort;
         public string ServerPublicKey = "";
         public KnownServers KnownServers;
         public string Username = "";
@@ -97,10 +97,10 @@ namespace PrisaVo.Shared
             // the count byte says; extra filters are dropped silently.
             w.WriteByte((byte)Math.Min(Equal.Count, MaxFilters));
             for (int i = 0; i < Equal.Count && i < MaxFilters; i++)
-            { w.WriteString(Equal[i].Key, 128); w.WriteString(Equal[i].Value, MaxValueBytes); }
+            { w.WriteString(Equal[i].Key, ProtocolLimits.MaxMetadataKeyBytes); w.WriteString(Equal[i].Value, MaxValueBytes); }
             w.WriteByte((byte)Math.Min(NotEqual.Count, MaxFilters));
             for (int i = 0; i < NotEqual.Count && i < MaxFilters; i++)
-            { w.WriteString(NotEqual[i].Key, 128); w.WriteString(NotEqual[i].Value, MaxValueBytes); }
+            { w.WriteString(NotEqual[i].Key, ProtocolLimits.MaxMetadataKeyBytes); w.WriteString(NotEqual[i].Value, MaxValueBytes); }
             w.WriteUInt16((ushort)Math.Max(1, Math.Min(MaxResults, 500)));
         }
 
@@ -111,10 +111,10 @@ namespace PrisaVo.Shared
             // Reader rejects counts over 16 rather than truncating, since the writer never sends
             // more.
             if (ne > MaxFilters) throw new ProtocolException("too many lobby filters");
-            for (int i = 0; i < ne; i++) q.WithEqual(r.ReadString(128), r.ReadString(MaxValueBytes));
+            for (int i = 0; i < ne; i++) q.WithEqual(r.ReadString(ProtocolLimits.MaxMetadataKeyBytes), r.ReadString(MaxValueBytes));
             int nx = r.ReadByte();
             if (nx > MaxFilters) throw new ProtocolException("too many lobby filters");
-            for (int i = 0; i < nx; i++) q.WithNotEqual(r.ReadString(128), r.ReadString(MaxValueBytes));
+            for (int i = 0; i < nx; i++) q.WithNotEqual(r.ReadString(ProtocolLimits.MaxMetadataKeyBytes), r.ReadString(MaxValueBytes));
             q.MaxResults = Math.Max(1, Math.Min((int)r.ReadUInt16(), 500));
             return q;
         }

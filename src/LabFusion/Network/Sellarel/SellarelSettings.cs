@@ -17,8 +17,8 @@ namespace LabFusion.Network.Sellarel
         public const string DefaultServerPublicKey = "93ada706439715d18c4b6c6df1fdcdc86c394a8b6fc6e063a13ba3ef8b7f7174";
 
         public string Hostname = "sync.relay-host.example";
-        public int TcpPort = 17777;
-        public int UdpPort = 17778;
+        public int TcpPort = Protocol.DefaultTcpPort;
+        public int UdpPort = Protocol.DefaultUdpPort;
 
         public string ServerPublicKey = DefaultServerPublicKey;
 
@@ -198,7 +198,7 @@ namespace LabFusion.Network.Sellarel
                     var secret = CryptoUtil.FromHex(System.IO.File.ReadAllText(SecretPath).Trim());
 
                     // Any length other than 32 bytes is treated as unreadable and replaced.
-                    if (secret.Length == 32)
+                    if (secret.Length == ProtocolLimits.SecretSize)
                     {
                         Secret = secret;
                         return;
@@ -211,7 +211,7 @@ namespace LabFusion.Network.Sellarel
             }
 
             // A new secret means a new player ID and a new derived name.
-            Secret = SecureRandom.Bytes(32);
+            Secret = SecureRandom.Bytes(ProtocolLimits.SecretSize);
 
             try
             {

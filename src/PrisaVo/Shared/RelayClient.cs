@@ -105,11 +105,11 @@ namespace PrisaVo.Shared
                         all = dns.Result;
                     }
                 }
-                catch (Exception e) { return Fail(0, $"Could not resolve {host} ({Inner(e).Message})", true); }
+                catch (Exception e) { return Fail(DisconnectReason.None, $"Could not resolve {host} ({Inner(e).Message})", true); }
                 // IPv4 addresses are tried before IPv6 ones; the order among each family is kept
                 // as resolved.
                 all = all.OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1).ToArray();
-                if (all.Length == 0) return Fail(0, host + " has no addresses", true);
+                if (all.Length == 0) return Fail(DisconnectReason.None, host + " has no addresses", true);
                 string last = "unreachable";
                 foreach (IPAddress address in all)
                 {
@@ -118,10 +118,10 @@ namespace PrisaVo.Shared
                     // Only a plain reachability failure (retryable with no reason) moves on to the
                     // next address; a server answer, a rejection, an identity mismatch or a
                     // timeout ends the loop at once.
-                    if (result.Success || !result.Retryable || result.Reason != 0) return result;
+                    if (result.Success || !result.Retryable || result.Reason != DisconnectReason.None) return result;
                     last = result.Error;
                 }
-                return Fail(0, last, true);
+                return Fail(DisconnectReason.None, last, true);
             }
         }
 
@@ -150,7 +150,7 @@ namespace PrisaVo.Shared
                         string cause = refused?.SocketErrorCode == SocketError.ConnectionRefused
                             ? "connection refused - is the server running?"
                             : refused?.SocketErrorCode.ToString() ?? Inner(e).Message;
-                        return Fail(0, $"Cannot reach {host}:{o.TcpPort}: {cause}", true);
+                        return Fail(DisconnectReason.None, $"Cannot reach {host}:{o.TcpPort}: {cause}", true);
                     }
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                     var stream = new NetworkStream(socket, ownsSocket: true);
@@ -170,7 +170,7 @@ namespace PrisaVo.Shared
                     }
 
                     Handshake.ParseServerHello(reply, out byte[] serverPublic, out byte[] serverNonce, out byte[] serverProof);
-                    string fingerprintHex = CryptoUtil.ToHex(serverPublic);
+                    string serverKeyHex = CryptoUtil.ToHex(serverPublic);
                     // A configured pinned key wins over the known-servers record; the record is
                     // consulted only when nothing is pinned, and a first visit with no pin trusts
                     // and remembers the key.
@@ -178,12 +178,12 @@ namespace PrisaVo.Shared
                     string known = o.KnownServers?.Get(host, o.TcpPort);
                     // Identity mismatches are not retryable, so the caller will not quietly try
                     // again against the same server.
-                    if (pinned != null && pinned != fingerprintHex)
+                    if (pinned != null && pinned != serverKeyHex)
                     {
                         stream.Dispose();
                         return Fail(DisconnectReason.HandshakeFailed, "Server identity does not match the pinned key", false);
                     }
-                    if (pinned == null && known != null && known != fingerprintHex)
+                    if (pinned == null && known != null && known != serverKeyHex)
                     {
                         stream.Dispose();
                         return Fail(DisconnectReason.HandshakeFailed, "Server identity changed since your last visit (delete known_servers.json if the server was reinstalled)", false);
@@ -193,7 +193,7 @@ namespace PrisaVo.Shared
                     CryptoUtil.Zero(privateKey);
                     // The fingerprint is stored only after ClientFinish has accepted the server's
                     // proof, so a failed handshake never records a key.
-                    if (pinned == null && known == null) o.KnownServers?.Remember(host, o.TcpPort, fingerprintHex);
+                    if (pinned == null && known == null) o.KnownServers?.Remember(host, o.TcpPort, serverKeyHex);
                     var send = new TcpCipher(keys.TcpClientToServer);
                     var recv = new TcpCipher(keys.TcpServerToClient);
 
@@ -242,10 +242,10 @@ namespace PrisaVo.Shared
 
         private static async Task<byte[]> ReadRecordAsync(NetworkStream stream, TcpCipher recv, CancellationToken ct)
         {
-            (byte[] pt, byte[] record) = await FrameIO.ReadFrameAsync(stream, ProtocolLimits.MaxTcpFrame, ct).ConfigureAwait(false);
+            (byte[] prefix, byte[] record) = await FrameIO.ReadFrameAsync(stream, ProtocolLimits.MaxTcpFrame, ct).ConfigureAwait(false);
             // Open returns null or an empty array when authentication fails; both are treated as a
             // protocol error.
-            byte[] open = recv.Open(pt, record);
+            byte[] open = recv.Open(prefix, record);
             if (open == null || open.Length == 0) throw new ProtocolException("relay frame failed authentication");
             return open;
         }
